@@ -235,10 +235,10 @@ internal class Setup : Form
 
         string yol = Path.Combine(klasor, kalan.Replace('/', Path.DirectorySeparatorChar));
         string ust = Path.GetFullPath(Path.GetDirectoryName(yol.EndsWith("/") ? yol.TrimEnd('/') : yol));
-        string kok = Path.GetFullPath(klasor);
-        // This is case-insensitive because Windows paths are. The entry's parent folder must start
-        // with the full target path.
-        if (!ust.StartsWith(kok, StringComparison.OrdinalIgnoreCase)) return null;
+        string kok = Path.GetFullPath(klasor).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        // This is case-insensitive because Windows paths are. The entry's parent folder must be
+        // the full target path or lie inside it, so a sibling such as "ZaltaTor2" does not pass.
+        if (!(ust + Path.DirectorySeparatorChar).StartsWith(kok, StringComparison.OrdinalIgnoreCase)) return null;
 
         if (!yol.EndsWith("/")) return yol;
         return Path.GetFullPath(yol.TrimEnd('/'));
