@@ -108,6 +108,10 @@ public class SetupTestleri
             Assert.Equal(Path.Combine(klasor, "data"), yol("kok/data/"));
             foreach (string giris in new[] { "x.bin", "kok/", "kok/a/../b", "kok/a..b", "kok//etc/x", "kok/" + klasor + "2/x" })
                 Assert.Null(yol(giris));
+
+            // A target typed with a trailing separator still takes top-level files.
+            SetupTuru.GetField("klasor", Gizli).SetValue(setup, klasor + Path.DirectorySeparatorChar);
+            Assert.Equal(Path.Combine(klasor, "x.bin"), yol("kok/x.bin"));
         }
     }
 
