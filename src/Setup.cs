@@ -149,8 +149,7 @@ internal class Setup : Form
         try
         {
             byte[] paket;
-            var asm = Assembly.GetExecutingAssembly();
-            using (var kaynak = asm.GetManifestResourceStream("ZaltaTor.payload"))
+            using (var kaynak = Assembly.GetExecutingAssembly().GetManifestResourceStream("ZaltaTor.payload"))
             using (var bellek = new MemoryStream())
             {
                 if (kaynak == null)
